@@ -23,7 +23,6 @@ using System.Threading.Tasks;
 using ElroRia;
 using Persistence;
 using Resources;
-using ZXing;
 using Npgsql;
 
 namespace ElroRia
