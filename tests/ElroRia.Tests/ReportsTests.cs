@@ -67,8 +67,7 @@ public class ReportsTests
         Assert.Equal("المحلات", summaryToday.GetProperty("topCategory").GetString());
         Assert.Equal(["card:400", "cash:600"], today.GetProperty("paymentRows").EnumerateArray()
             .Select(row => $"{row.GetProperty("method").GetString()}:{row.GetProperty("amount").GetDecimal()}"));
-        Assert.Equal(["Hat:4", "Shirt:2"], today.GetProperty("productRows").EnumerateArray()
-            .Select(row => $"{row.GetProperty("label").GetString()}:{row.GetProperty("value").GetInt64()}"));
+        Assert.Equal(["Hat:4", "Shirt:2"], Labels(today.GetProperty("productRows")));
         Assert.Equal(["--:4", "M:2"], Labels(today.GetProperty("sizeRows")));
         Assert.Equal(["Red:2", "--:4"], Labels(today.GetProperty("colorRows")));
     }
