@@ -69,6 +69,7 @@ public class StocktakeTests
         Assert.Equal("completed", Status(stocktake));
         Assert.Equal(2, Scalar("SELECT quantity FROM erp_inventory WHERE variant_id = $1", medium));
         Assert.Equal(1, Scalar("SELECT quantity FROM erp_inventory WHERE variant_id = $1", large));
+        Refused(service.CompleteStocktake(stocktake, false, 7));
         Assert.Equal("stocktake.started,stocktake.completed:7", Scalar(
             "SELECT string_agg(action || COALESCE(':' || actor_id, ''), ',' ORDER BY action DESC) FROM erp_audit_log WHERE entity_id = $1", (long)stocktake));
     }

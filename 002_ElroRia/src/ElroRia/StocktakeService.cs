@@ -353,10 +353,11 @@ WHERE l.stocktake_id = @sid AND (v.sku = @c OR bc.barcode = @c)";
             {
                 cmd.Transaction = tx;
                 cmd.CommandText = @"
-SELECT s.branch_id, b.name FROM erp_stocktakes s JOIN erp_branches b ON b.branch_id = s.branch_id WHERE s.stocktake_id = @sid";
+SELECT s.branch_id, b.name FROM erp_stocktakes s JOIN erp_branches b ON b.branch_id = s.branch_id WHERE s.stocktake_id = @sid AND s.status = 'in_progress' FOR UPDATE OF s";
                 cmd.Parameters.AddWithValue("@sid", stocktakeId);
                 using var r = cmd.ExecuteReader();
-                // An unknown session fails here and the transaction is dropped without changes.
+                // An unknown, completed or cancelled session fails here and the transaction is
+                // dropped without changes; the row lock makes a second completion wait and then fail.
                 if (!r.Read()) return Fail(StringTable.GetString1019());
                 branchId = r.GetInt64(0);
                 branchName = r.GetString(1);
