@@ -114,6 +114,18 @@ public class StocktakeTests
     }
 
     [Fact]
+    public void Scan_CountsAVariantWithTwoBarcodesOnce_AndRefusesACodeOfTwoLines()
+    {
+        var stocktake = Start();
+        Scalar("INSERT INTO erp_product_variant_barcodes_map(variant_id, barcode) VALUES ($1, '6290000000034'), ($2, '6290000000034')", large, medium);
+
+        Assert.Equal(1, Ok(service.ScanItem(stocktake, "SH-L")).GetProperty("quantity").GetInt32());
+        Refused(service.ScanItem(stocktake, "6290000000034"));
+
+        Assert.Equal(1L, Scalar("SELECT sum(scanned_qty) FROM erp_stocktake_lines"));
+    }
+
+    [Fact]
     public void Complete_IsRefusedWhileLinesAreUncounted()
     {
         var stocktake = Start();

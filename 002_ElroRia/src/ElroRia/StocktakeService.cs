@@ -288,11 +288,10 @@ WHERE l.stocktake_id = @sid AND (v.sku = @c OR bc.barcode = @c)";
 
             if (matches.Count == 0) return Fail(StringTable.GetString1010());
 
-            // Keeps only matches whose stock figure equals the first match's and requires exactly
-            // one; for example two rows with 4 and 7 leave one and the scan proceeds, while two
-            // rows both with 4 leave two and the scan fails.
-            var branchQty = matches[0].Expected;
-            var inBranch = matches.Where(item => item.Expected == branchQty).ToList();
+            // A variant with several barcodes gives one row per barcode for the same line, so rows
+            // are reduced to distinct lines and exactly one is required; a code that matches two
+            // lines is ambiguous and the scan fails.
+            var inBranch = matches.DistinctBy(item => item.LineId).ToList();
             if (inBranch.Count != 1) return Fail(StringTable.GetString1011());
 
             int scannedTotal;
