@@ -163,5 +163,9 @@ public class ReportsTests
         Assert.Equal("ذمة بضاعة", rows[0].GetProperty("refundMethod").GetString());
         Assert.Equal((3, 80m), (rows[1].GetProperty("quantity").GetInt64(), rows[1].GetProperty("amount").GetDecimal()));
         Assert.Equal("Lina", rows[1].GetProperty("customer").GetString());
+
+        Scalar("UPDATE invoices SET total_amount = 280, discount_amount = 10, tax_amount = 30 WHERE id = $1", invoice);
+        var bill = Report("week").GetProperty("invoiceRows")[0];
+        Assert.Equal(("280", "200", "100"), (bill.GetProperty("total").GetString(), bill.GetProperty("refunded").GetString(), bill.GetProperty("net").GetString()));
     }
 }

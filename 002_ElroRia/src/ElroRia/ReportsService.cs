@@ -917,7 +917,8 @@ ORDER BY created_at::date";
     /// <summary>
     /// Lists non-draft POS invoices newest first, with id breaking ties within the same timestamp.
     /// Money fields are preformatted strings and the source code is mapped through
-    /// PaymentModeLabel.
+    /// PaymentModeLabel. Refunded is what the invoice's returns paid back, each return counted as
+    /// the returns rows count it, and net is the invoice's net total less that.
     /// </summary>
     private static List<InvoiceRow> LoadInvoiceRows(NpgsqlConnection conn, ReportDateRange period)
     {
@@ -929,9 +930,11 @@ SELECT invoice_no,
        branch_name,
        status,
        total_amount,
-       discount_amount + tax_amount,
+       COALESCE((SELECT SUM(COALESCE((SELECT SUM(ri.amount) FROM sale_return_items ri WHERE ri.return_id = r.id), r.amount))
+                 FROM sale_returns r WHERE r.invoice_id = invoices.id), 0),
        source,
-       payment_method
+       payment_method,
+       net_total
 FROM invoices
 WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
   AND source = 'pos'
@@ -954,7 +957,7 @@ ORDER BY created_at DESC, id DESC";
                 reader.GetString(4) == "completed" ? "مكتملة" : "غير مكتملة",
                 Money(amount),
                 Money(refunded),
-                Money(amount - refunded),
+                Money(reader.GetDecimal(9) - refunded),
                 PaymentModeLabel(reader.GetString(7)),
                 reader.GetString(8)));
         }
