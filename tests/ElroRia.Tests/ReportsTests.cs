@@ -72,6 +72,17 @@ public class ReportsTests
         Assert.Equal(["Red:2", "--:4"], Labels(today.GetProperty("colorRows")));
     }
 
+    [Fact]
+    public void PeakDay_IsTheWeekdayWithTheMostSales()
+    {
+        var sunday = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
+        Invoice("SUN-1", sunday, 900m);
+        Invoice("MON-1", sunday.AddDays(1), 500m);
+        Invoice("MON-2", sunday.AddDays(-6), 500m);
+
+        Assert.Equal("الإثنين", Report("all").GetProperty("summary").GetProperty("topDay").GetString());
+    }
+
     private static IEnumerable<string> Labels(JsonElement rows) =>
         rows.EnumerateArray().Select(row => $"{row.GetProperty("label").GetString()}:{row.GetProperty("value").GetDecimal()}");
 

@@ -815,12 +815,20 @@ ORDER BY r.created_at DESC, r.id DESC";
     {
         using var cmd = conn.CreateCommand();
         // A null lifecycle status counts as final, so only rows marked 'draft' are excluded. The
-        // COALESCEs give zeros when no invoice matches.
+        // COALESCEs give zeros when no invoice matches. The top day is the weekday (0 = Sunday)
+        // with the highest net sales, or -1, shown as "--", when there is none.
         cmd.CommandText = @"
 SELECT COALESCE(SUM(net_total), 0) AS total_sales,
        COUNT(*) AS invoice_count,
        COALESCE(AVG(net_total), 0) AS avg_invoice,
-       COALESCE(MAX(net_total), 0) AS top_sale
+       COALESCE((SELECT EXTRACT(DOW FROM created_at)::int
+                 FROM invoices
+                 WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
+                   AND source = 'pos'
+                   AND (@from IS NULL OR created_at >= @from)
+                 GROUP BY 1
+                 ORDER BY SUM(net_total) DESC, 1
+                 LIMIT 1), -1) AS top_day
 FROM invoices
 WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
   AND source = 'pos'
