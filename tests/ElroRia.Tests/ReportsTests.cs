@@ -122,6 +122,7 @@ public class ReportsTests
         Assert.Contains("الطلب: WEB-7 - Omar", message);
         Assert.Contains("المرتجع: RET-3", message);
         Assert.Contains("- Hat: 4 قطعة، 400", message);
+        Assert.Contains("- المحلات ربح: 400 تكلفة: 600 هامش: 40%", message);
     }
 
     [Fact]

@@ -612,7 +612,7 @@ public sealed class ReportsService
         sb.Append("الفترة: ").Append(period.Label).Append(" | الربح: ").Append(summary.NetProfit).Append(" | الهامش: ").Append(summary.ProfitMargin).Append(" | التكلفة: ").AppendLine(summary.TotalCost);
         foreach (var row in report.ProfitRows)
         {
-            sb.Append("- ").Append(row.Label).Append(" ربح: ").Append(Money(row.Revenue)).Append(" تكلفة: ").Append(Money(row.Cost)).Append(" هامش: ").AppendLine(row.Display);
+            sb.Append("- ").Append(row.Label).Append(" ربح: ").Append(row.Display).Append(" تكلفة: ").Append(Money(row.Cost)).Append(" هامش: ").AppendLine($"{(row.Revenue == 0m ? 0m : row.Value / row.Revenue * 100m):0.#}%");
         }
 
         if (report.ProfitRows.Count == 0)
