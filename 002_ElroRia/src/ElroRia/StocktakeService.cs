@@ -62,7 +62,7 @@ public sealed class StocktakeService
                         statusLabel = StatusLabel(r.GetString(3)),
                         startedAt = r.GetFieldValue<DateTimeOffset>(4),
                         endedAt = r.IsDBNull(5) ? (DateTimeOffset?)null : r.GetFieldValue<DateTimeOffset>(5),
-                        notes = r.GetString(6),
+                        notes = r.IsDBNull(6) ? string.Empty : r.GetString(6),
                         totalLines = r.GetInt64(7),
                         countedLines = r.GetInt64(8),
                         differencePieces = r.GetInt64(9)
@@ -174,7 +174,7 @@ WHERE i.branch_id = @bi";
                     statusLabel = StatusLabel(r.GetString(3)),
                     startedAt = r.GetFieldValue<DateTimeOffset>(4),
                     endedAt = r.IsDBNull(5) ? (DateTimeOffset?)null : r.GetFieldValue<DateTimeOffset>(5),
-                    notes = r.GetString(6)
+                    notes = r.IsDBNull(6) ? string.Empty : r.GetString(6)
                 };
             }
 
