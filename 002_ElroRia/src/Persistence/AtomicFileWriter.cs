@@ -30,7 +30,7 @@ internal static class AtomicFileWriter
             await using (FileStream stream = new(
                 temporaryPath,
                 FileMode.Open,
-                FileAccess.Read,
+                FileAccess.Write,
                 FileShare.None,
                 bufferSize: 4096,
                 FileOptions.Asynchronous))
