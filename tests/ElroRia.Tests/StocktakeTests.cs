@@ -75,7 +75,7 @@ public class StocktakeTests
     }
 
     [Fact]
-    public void Cancel_ClosesTheSessionOnce()
+    public void Cancel_ClosesTheSessionOnce_AndToCounting()
     {
         var stocktake = Start();
 
@@ -84,6 +84,8 @@ public class StocktakeTests
         Assert.Equal("cancelled", Status(stocktake));
         Assert.Equal(1L, Scalar("SELECT count(*) FROM erp_audit_log WHERE action = 'stocktake.cancelled' AND actor_id IS NULL"));
         Refused(service.CancelStocktake(stocktake));
+        Refused(service.ScanItem(stocktake, "SH-M"));
+        Refused(service.SetLineQuantity(stocktake, LineOf(stocktake, medium), 2));
     }
 
     [Fact]

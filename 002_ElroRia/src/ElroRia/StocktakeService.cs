@@ -268,14 +268,16 @@ WHERE i.branch_id = @bi";
             {
                 cmd.Transaction = tx;
                 // A code matches either the variant SKU or any mapped barcode; the LEFT JOIN keeps
-                // variants without barcodes so SKU matches still work. The third column is the
-                // variant's current stock in the session's branch.
+                // variants without barcodes so SKU matches still work. Only a session still in
+                // progress has lines to match. The third column is the variant's current stock in
+                // the session's branch.
                 cmd.CommandText = @"
 SELECT l.line_id, p.name || ' ' || COALESCE(v.sku,''),
        (SELECT i.quantity FROM erp_inventory i JOIN erp_stocktakes s
         ON s.stocktake_id = l.stocktake_id AND i.branch_id = s.branch_id
         WHERE i.variant_id = l.variant_id LIMIT 1)
 FROM erp_stocktake_lines l
+JOIN erp_stocktakes st ON st.stocktake_id = l.stocktake_id AND st.status = 'in_progress'
 JOIN erp_product_variants v ON v.variant_id = l.variant_id
 JOIN erp_products p ON p.product_id = v.product_id
 LEFT JOIN erp_product_variant_barcodes_map bc ON bc.variant_id = v.variant_id
@@ -322,9 +324,10 @@ WHERE l.stocktake_id = @sid AND (v.sku = @c OR bc.barcode = @c)";
         {
             using var conn = ConnectionProvider.OpenConnection();
             using var cmd = conn.CreateCommand();
-            // Both stocktake_id and line_id must match, so a line id from another session updates
-            // no row and produces Fail; as a single statement it needs no explicit transaction.
-            cmd.CommandText = "UPDATE erp_stocktake_lines SET scanned_qty = @q, updated_at = now() WHERE stocktake_id = @sid AND line_id = @lid";
+            // Both stocktake_id and line_id must match, and the session must still be in progress,
+            // so a line id from another session or a closed session updates no row and produces
+            // Fail; as a single statement it needs no explicit transaction.
+            cmd.CommandText = "UPDATE erp_stocktake_lines SET scanned_qty = @q, updated_at = now() WHERE stocktake_id = @sid AND line_id = @lid AND stocktake_id IN (SELECT stocktake_id FROM erp_stocktakes WHERE status = 'in_progress')";
             cmd.Parameters.AddWithValue("@q", quantity);
             cmd.Parameters.AddWithValue("@sid", stocktakeId);
             cmd.Parameters.AddWithValue("@lid", lineId);
