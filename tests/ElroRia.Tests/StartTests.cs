@@ -71,7 +71,7 @@ public class StartTests
     {
         var before = DateTime.UtcNow.AddSeconds(-1);
 
-        Maintenance.A();
+        Maintenance.Run();
 
         Assert.False(Maintenance.MaintenanceActive);
         Assert.Contains(Directory.GetFiles(AppContext.BaseDirectory), file => File.GetLastWriteTimeUtc(file) >= before);

@@ -1,7 +1,7 @@
 /*
- * The report scheduler's maintenance pass. A runs the one maintenance task, the database summary
- * file of DatabaseBackup, and MaintenanceActive is true while it runs, so a tick that starts
- * meanwhile skips its work.
+ * The report scheduler's maintenance pass. Run carries out the one maintenance task, the database
+ * summary file of DatabaseBackup, and MaintenanceActive is true while it runs, so a tick that
+ * starts meanwhile skips its work.
  */
 namespace Persistence;
 
@@ -11,7 +11,7 @@ internal static class Maintenance
 
     public static bool MaintenanceActive => Volatile.Read(ref active) == 1;
 
-    public static void A()
+    public static void Run()
     {
         Interlocked.Exchange(ref active, 1);
         try

@@ -88,7 +88,7 @@ static class ReportScheduler
 
             try
             {
-                Maintenance.A();
+                Maintenance.Run();
             }
             catch (Exception ex)
             {
