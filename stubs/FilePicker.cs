@@ -6,7 +6,7 @@ namespace ElroRia;
 
 internal static class FilePicker
 {
-    public static string B()
+    public static string PickFile()
     {
         string path = Console.ReadLine() ?? string.Empty;
         return File.Exists(path) ? path : string.Empty;

@@ -36,9 +36,9 @@ public sealed class ProductsService
 
 	public string PickProductImage()
 	{
-		// Wraps whatever FilePicker.B returns in a success envelope under path; unlike the other
-		// public methods there is no catch here, so an exception reaches the caller.
-		return Json(new { path = FilePicker.B() });
+		// Wraps whatever FilePicker.PickFile returns in a success envelope under path; unlike the
+		// other public methods there is no catch here, so an exception reaches the caller.
+		return Json(new { path = FilePicker.PickFile() });
 	}
 
 	public string LoadProducts()
