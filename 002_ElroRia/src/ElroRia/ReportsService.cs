@@ -434,7 +434,7 @@ public sealed class ReportsService
 
     /// <summary>
     /// Reads the bot token and chat id from the single settings row with id 1, builds the sections
-    /// for the chosen tab and period, and hands them to ReportScheduler.StageAndApply.
+    /// for the chosen tab and period, and hands them to ReportScheduler.QueueAndSend.
     /// </summary>
     public string SendToTelegram(string tabKey, string periodKey)
     {
@@ -464,15 +464,15 @@ public sealed class ReportsService
                 ? tabKey
                 : "summary";
             var sections = BuildDailyTelegramSections(periodKey, tabKey);
-            // The returned tuple's first item chooses the success or failure text. The second is
-            // reported as the sent count and the third as the pending count.
-            var result = ReportScheduler.StageAndApply(token, chatId, sections);
+            // The returned Success chooses the success or failure text, and Sent and Pending are
+            // reported as the two counts.
+            var result = ReportScheduler.QueueAndSend(token, chatId, sections);
             // Both outcomes are returned in the success envelope; the caller tells them apart by
             // the message and the two counts.
-            var message = result.Item1
-                ? $"تم إرسال التقرير {TabLabel(tabKey)} - {ResolvePeriod(periodKey).Label} إلى Telegram ({result.Item2} رسالة)."
-                : $"تعذر إرسال التقرير {TabLabel(tabKey)}: لم يتم إرسال {result.Item3} رسالة.";
-            return OkPayload(new { Message = message, SentCount = result.Item2, PendingCount = result.Item3 });
+            var message = result.Success
+                ? $"تم إرسال التقرير {TabLabel(tabKey)} - {ResolvePeriod(periodKey).Label} إلى Telegram ({result.Sent} رسالة)."
+                : $"تعذر إرسال التقرير {TabLabel(tabKey)}: لم يتم إرسال {result.Pending} رسالة.";
+            return OkPayload(new { Message = message, SentCount = result.Sent, PendingCount = result.Pending });
         }
         catch (Exception exception)
         {

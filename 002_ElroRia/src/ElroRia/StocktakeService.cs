@@ -540,10 +540,10 @@ ON CONFLICT (branch_id, variant_id) DO UPDATE SET quantity = EXCLUDED.quantity";
                 // changes.
                 tx.Commit();
 
-                // The first item of the result is reported as ownerNotified and its negation as
+                // The result's Success is reported as ownerNotified and its negation as
                 // notificationQueued.
-                var mail = ReportScheduler.StageAndApply(actorEmail, adminEmail, [body.ToString().TrimEnd()]);
-                return Ok(new { adjustments = correctionsMade, ownerNotified = mail.Item1, notificationQueued = !mail.Item1 });
+                var mail = ReportScheduler.QueueAndSend(actorEmail, adminEmail, [body.ToString().TrimEnd()]);
+                return Ok(new { adjustments = correctionsMade, ownerNotified = mail.Success, notificationQueued = !mail.Success });
             }
 
             // With no differences no mail is sent and both flags are false.

@@ -40,7 +40,7 @@ static class ReportScheduler
     /// </summary>
     private static int tickRunning;
     /// <summary>
-    /// Guards DrainQueue the same way, because both the timer and StageAndApply can start a drain.
+    /// Guards DrainQueue the same way, because both the timer and QueueAndSend can start a drain.
     /// </summary>
     private static int drainRunning;
     /// <summary>
@@ -165,7 +165,7 @@ static class ReportScheduler
     /// another drain holds the flag, DrainQueue reports success with its pending count, and this
     /// returns false with that count.
     /// </summary>
-    internal static (bool Success, int Sent, int Pending, string Error) StageAndApply(string token, string chatId, IEnumerable<string> messages)
+    internal static (bool Success, int Sent, int Pending, string Error) QueueAndSend(string token, string chatId, IEnumerable<string> messages)
     {
         var batchId = Resources.StringTable.GetString344() + Guid.NewGuid().ToString(Resources.StringTable.GetString345());
         using (var connection = ConnectionProvider.OpenConnection())
