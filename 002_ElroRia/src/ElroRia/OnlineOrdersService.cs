@@ -51,7 +51,7 @@ public sealed class OnlineOrdersService
 
             // The mapper reads columns by position, so the query must return id, name and the
             // boolean flag in that order.
-            var branchRows = Db(connection, StringTable.GetString966(), r =>
+            var branchRows = ReadList(connection, StringTable.GetString966(), r =>
                 new { Id = r.GetInt64(0), Name = r.GetString(1), IsMain = r.GetBoolean(2) });
             // With no branch rows there is nothing to default to, so this stops before
             // effectiveBranch is computed.
@@ -64,7 +64,7 @@ public sealed class OnlineOrdersService
 
             // The payment method list is passed to the caller unchanged. SettleOrder validates the
             // chosen key with its own query.
-            var paymentMethods = Db(connection, StringTable.GetString1138(), r =>
+            var paymentMethods = ReadList(connection, StringTable.GetString1138(), r =>
                 new { Key = r.GetString(0), Name = r.GetString(1) });
 
             var rows = new List<object>();
@@ -90,7 +90,7 @@ public sealed class OnlineOrdersService
                         Subtotal = reader.GetDecimal(8),
                         DeliveryFee = reader.GetDecimal(9),
                         Total = reader.GetDecimal(10),
-                        TotalText = Fmt(reader.GetDecimal(10)),
+                        TotalText = FormatMoney(reader.GetDecimal(10)),
                         PaymentMethod = reader.GetString(11),
                         PaymentMethodName = reader.GetString(12),
                         CreatedAt = reader.GetFieldValue<DateTimeOffset>(13),
@@ -113,7 +113,7 @@ public sealed class OnlineOrdersService
             var archived = rows.Where(r => (string)Prop(r, StringTable.GetString1441()) == StringTable.GetString687()).ToList();
             // Summary example: two pending orders holding 3 and 2 pieces with totals 150.00 and
             // 80.00 give PendingOrders 2, ReservedPieces 5 and AwaitingAmount 230.00, formatted by
-            // Fmt. CollectedAmount sums only the archived list.
+            // FormatMoney. CollectedAmount sums only the archived list.
             return Ok(new
             {
                 Branches = branchRows,
@@ -124,8 +124,8 @@ public sealed class OnlineOrdersService
                 {
                     PendingOrders = pending.Count,
                     ReservedPieces = pending.Sum(r => Convert.ToInt64(Prop(r, StringTable.GetString1442()))),
-                    AwaitingAmount = Fmt(pending.Sum(r => (decimal)Prop(r, StringTable.GetString1443()))),
-                    CollectedAmount = Fmt(archived.Sum(r => (decimal)Prop(r, StringTable.GetString1443())))
+                    AwaitingAmount = FormatMoney(pending.Sum(r => (decimal)Prop(r, StringTable.GetString1443()))),
+                    CollectedAmount = FormatMoney(archived.Sum(r => (decimal)Prop(r, StringTable.GetString1443())))
                 }
             });
         }
@@ -239,7 +239,7 @@ public sealed class OnlineOrdersService
                 header.Transaction = transaction;
                 header.CommandText = StringTable.GetString1152();
                 header.Parameters.AddWithValue(StringTable.GetString1153(), orderNo);
-                Str(header, StringTable.GetString1154(), externalNo);
+                AddOptionalText(header, StringTable.GetString1154(), externalNo);
                 header.Parameters.AddWithValue(StringTable.GetString160(), branchId);
                 header.Parameters.AddWithValue(StringTable.GetString135(), userId);
                 // The customer column gets an explicit Bigint type so that DBNull can be sent when
@@ -255,7 +255,7 @@ public sealed class OnlineOrdersService
                 // rule, which is to even: 1.125 becomes 1.12. The same expression is used again
                 // for grandTotal, so both stay equal.
                 header.Parameters.AddWithValue(StringTable.GetString1157(), Math.Round((decimal)deliveryFee, 2));
-                Str(header, StringTable.GetString744(), notes);
+                AddOptionalText(header, StringTable.GetString744(), notes);
                 // The header insert must return the new id. Without it the throw lands in the
                 // catch and the transaction is never committed.
                 orderId = (long)(header.ExecuteScalar() ?? throw new InvalidOperationException());
@@ -322,7 +322,7 @@ public sealed class OnlineOrdersService
                 return Fail(StringTable.GetString1165());
 
             // La entrega y el upcharge son por encargo (una vez), no por línea.
-            decimal upchargePct; bool feeC, incOwn;
+            decimal upchargePct; bool upchargeEnabled, upchargeIncluded;
             using (var costing = connection.CreateCommand())
             {
                 costing.Transaction = transaction;
@@ -332,20 +332,20 @@ public sealed class OnlineOrdersService
                 // Otherwise the Get calls throw and the order is rolled back.
                 reader.Read();
                 upchargePct = reader.GetDecimal(0);
-                feeC = reader.GetBoolean(1);
-                incOwn = reader.GetBoolean(2);
+                upchargeEnabled = reader.GetBoolean(1);
+                upchargeIncluded = reader.GetBoolean(2);
             }
             var compra = rawTotal - descuento;
-            // No upcharge applies when feeC is false or the percentage is zero or below. When
-            // incOwn is true, the upcharge is taken out of compra: 110.00 at 10 gives 110 × 10 /
-            // 110 = 10.00. Otherwise it is added on top: 100.00 at 10 gives 10.00.
-            decimal upchargeAmount = !feeC || upchargePct <= 0m ? 0m
-                : incOwn ? Math.Round(compra * upchargePct / (100m + upchargePct), 2, MidpointRounding.AwayFromZero)
+            // No upcharge applies when upchargeEnabled is false or the percentage is zero or below.
+            // When upchargeIncluded is true, the upcharge is taken out of compra: 110.00 at 10 gives
+            // 110 × 10 / 110 = 10.00. Otherwise it is added on top: 100.00 at 10 gives 10.00.
+            decimal upchargeAmount = !upchargeEnabled || upchargePct <= 0m ? 0m
+                : upchargeIncluded ? Math.Round(compra * upchargePct / (100m + upchargePct), 2, MidpointRounding.AwayFromZero)
                 : Math.Round(compra * upchargePct / 100m, 2, MidpointRounding.AwayFromZero);
-            // The upcharge adds to the total only when incOwn is false. Example: compra 100.00,
-            // upcharge 10.00 and fee 5.00 give 115.00. With incOwn true, compra 110.00 and fee
-            // 5.00 give 115.00, and the 10.00 is only recorded.
-            var grandTotal = compra + (incOwn ? 0m : upchargeAmount) + Math.Round((decimal)deliveryFee, 2);
+            // The upcharge adds to the total only when upchargeIncluded is false. Example: compra
+            // 100.00, upcharge 10.00 and fee 5.00 give 115.00. With upchargeIncluded true, compra
+            // 110.00 and fee 5.00 give 115.00, and the 10.00 is only recorded.
+            var grandTotal = compra + (upchargeIncluded ? 0m : upchargeAmount) + Math.Round((decimal)deliveryFee, 2);
 
             // This update fills in the amounts the header insert could not know. SettleOrder later
             // reads these same four values back to build the sale.
@@ -365,7 +365,7 @@ public sealed class OnlineOrdersService
             // commits.
             RecordAudit(connection, transaction, userId, StringTable.GetString1168(), orderId, new { OrderNo = orderNo, Total = grandTotal });
             transaction.Commit();
-            return Ok(new { OrderId = orderId, OrderNo = orderNo, TotalText = Fmt(grandTotal) });
+            return Ok(new { OrderId = orderId, OrderNo = orderNo, TotalText = FormatMoney(grandTotal) });
         }
         catch (Exception ex)
         {
@@ -516,7 +516,7 @@ public sealed class OnlineOrdersService
 
             RecordAudit(connection, transaction, userId, StringTable.GetString1183(), orderId, new { OrderNo = orderNo, InvoiceNo = saleNo, Total = grandTotal });
             transaction.Commit();
-            return Ok(new { SaleId = saleId, InvoiceNo = saleNo, TotalText = Fmt(grandTotal) });
+            return Ok(new { SaleId = saleId, InvoiceNo = saleNo, TotalText = FormatMoney(grandTotal) });
         }
         catch (Exception ex)
         {
@@ -665,7 +665,7 @@ public sealed class OnlineOrdersService
         cmd.Parameters.AddWithValue(StringTable.GetString128(), orderId);
         // Serialized with default options, so property names keep their declared casing, such as
         // OrderNo. This differs from the camel-case names in Ok responses.
-        cmd.Parameters.Add(StringTable.GetString976(), NpgsqlTypes.NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize(detail, (JsonSerializerOptions?)null);
+        cmd.Parameters.Add(StringTable.GetString976(), NpgsqlTypes.NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize(detail);
         cmd.ExecuteNonQuery();
     }
 
@@ -673,7 +673,7 @@ public sealed class OnlineOrdersService
     /// Runs the SQL without a transaction and maps each row through map. It is used only in
     /// LoadData, before any transaction exists.
     /// </summary>
-    private static List<object> Db(NpgsqlConnection connection, string sql, Func<NpgsqlDataReader, object> map)
+    private static List<object> ReadList(NpgsqlConnection connection, string sql, Func<NpgsqlDataReader, object> map)
     {
         using var cmd = connection.CreateCommand();
         cmd.CommandText = sql;
@@ -702,8 +702,7 @@ public sealed class OnlineOrdersService
     /// </summary>
     private static object Prop(object item, string name)
     {
-        var value = item.GetType().GetProperty(name)?.GetValue(item);
-        return value ?? throw new InvalidOperationException();
+        return item.GetType().GetProperty(name)?.GetValue(item) ?? throw new InvalidOperationException();
     }
 
     /// <summary>
@@ -728,14 +727,14 @@ public sealed class OnlineOrdersService
     /// Blank or null text is stored as DBNull, and anything else is trimmed. Optional text columns
     /// therefore never hold whitespace-only values.
     /// </summary>
-    private static void Str(NpgsqlCommand cmd, string name, string? value) =>
+    private static void AddOptionalText(NpgsqlCommand cmd, string name, string? value) =>
         cmd.Parameters.Add(name, NpgsqlTypes.NpgsqlDbType.Text).Value = string.IsNullOrWhiteSpace(value) ? DBNull.Value : value.Trim();
 
     /// <summary>
     /// Invariant culture keeps the decimal separator as a period, whatever culture the server runs
     /// under.
     /// </summary>
-    private static string Fmt(decimal value) => value.ToString(StringTable.GetString1092(), System.Globalization.CultureInfo.InvariantCulture);
+    private static string FormatMoney(decimal value) => value.ToString(StringTable.GetString1092(), System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// With JsonOptions, the envelope is written as "success" and "data", with camel-case names
