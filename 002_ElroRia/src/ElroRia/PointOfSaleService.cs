@@ -139,8 +139,8 @@ public sealed class PointOfSaleService
             // The payment-method lookup returns the stored code. A null result, meaning no
             // matching row, rejects the sale. When paymentMethod is null, a default string is
             // looked up instead.
-            object?established;
-            { using var command = connection.CreateCommand(); command.Transaction=transaction; command.CommandText=StringTable.GetString1111(); command.Parameters.AddWithValue(StringTable.GetString1112(),paymentMethod??StringTable.GetString116()); established=command.ExecuteScalar(); if(established is null) return Fail(StringTable.GetString1113()); methodCode=(string)established; }
+            object? storedMethod;
+            { using var command = connection.CreateCommand(); command.Transaction=transaction; command.CommandText=StringTable.GetString1111(); command.Parameters.AddWithValue(StringTable.GetString1112(),paymentMethod??StringTable.GetString116()); storedMethod=command.ExecuteScalar(); if(storedMethod is null) return Fail(StringTable.GetString1113()); methodCode=(string)storedMethod; }
             { using var command = connection.CreateCommand(); command.Transaction=transaction; command.CommandText=StringTable.GetString1114(); using var reader = command.ExecuteReader(); reader.Read(); autoPrint=reader.GetBoolean(0); taxRate=reader.GetDecimal(1); taxEnabled=reader.GetBoolean(2); pricesIncludeTax=reader.GetBoolean(3); }
             foreach(var line in lines)
             {
@@ -153,7 +153,7 @@ public sealed class PointOfSaleService
                 // A variant with no row for this branch stops the checkout.
                 if(!reader.Read())return Fail(StringTable.GetString1116());
                 var name = reader.GetString(0);
-                decimal price = reader.GetDecimal(1), dis = reader.GetDecimal(2);
+                decimal price = reader.GetDecimal(1), discountPercent = reader.GetDecimal(2);
                 var stock = reader.GetInt32(3);
                 // Stock is read inside the same transaction. The message tells the user the
                 // product name and the quantity currently available.
@@ -162,15 +162,15 @@ public sealed class PointOfSaleService
                 // The catalog discount is taken on the whole line and then rounded. For example, a
                 // price of 12.50 at quantity 3 with 10 percent off gives a gross of 37.50 and a
                 // discount of 3.75.
-                decimal disc=decimal.Round(gross*dis/100m,2,MidpointRounding.AwayFromZero);
-                sale.Add(new PricedLine(line.VariantId,line.Quantity,price,gross,disc,name));
+                decimal lineDiscount=decimal.Round(gross*discountPercent/100m,2,MidpointRounding.AwayFromZero);
+                sale.Add(new PricedLine(line.VariantId,line.Quantity,price,gross,lineDiscount,name));
             }
             decimal subtotal = sale.Sum(line=>line.Gross), catalogDiscount = sale.Sum(line=>line.CatalogDiscount);
-            // base0 is the amount after catalog discounts. The manual discount may not exceed it,
-            // so the total can never go below zero.
-            decimal base0 = subtotal-catalogDiscount;
+            // discountedSubtotal is the amount after catalog discounts. The manual discount may not
+            // exceed it, so the total can never go below zero.
+            decimal discountedSubtotal = subtotal-catalogDiscount;
             decimal manualAmount=decimal.Round((decimal)manualDiscount,2,MidpointRounding.AwayFromZero);
-            if(manualAmount>base0)return Fail(StringTable.GetString1120());
+            if(manualAmount>discountedSubtotal)return Fail(StringTable.GetString1120());
             decimal remainingDiscount=manualAmount;
             for(int index=0;index<sale.Count;index++)
             {
@@ -178,9 +178,9 @@ public sealed class PointOfSaleService
                 decimal lineBase=line.Gross-line.CatalogDiscount;
                 // The manual discount is split in proportion to each line's discounted base, and
                 // the last line takes whatever remains so the shares add up exactly. For example,
-                // 10.00 over bases of 30 and 60 (base0 = 90) gives 3.33 to the first line and 6.67
-                // to the last.
-                decimal extra=base0==0?0:index==sale.Count-1?remainingDiscount:decimal.Round(manualAmount*lineBase/base0,2,MidpointRounding.AwayFromZero);
+                // 10.00 over bases of 30 and 60 (discountedSubtotal = 90) gives 3.33 to the first
+                // line and 6.67 to the last.
+                decimal extra=discountedSubtotal==0?0:index==sale.Count-1?remainingDiscount:decimal.Round(manualAmount*lineBase/discountedSubtotal,2,MidpointRounding.AwayFromZero);
                 // The clamp keeps rounded shares from taking more than is left, so
                 // remainingDiscount never drops below zero.
                 extra=Math.Min(extra,remainingDiscount);remainingDiscount-=extra;
