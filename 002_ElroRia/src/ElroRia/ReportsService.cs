@@ -383,20 +383,20 @@ public sealed class ReportsService
             case null:
                 cell.Value = string.Empty;
                 break;
-            case decimal value2:
-                cell.Value = value2;
+            case decimal number:
+                cell.Value = number;
                 break;
-            case double value2:
-                cell.Value = value2;
+            case double number:
+                cell.Value = number;
                 break;
-            case int value2:
-                cell.Value = value2;
+            case int number:
+                cell.Value = number;
                 break;
-            case long value2:
-                cell.Value = value2;
+            case long number:
+                cell.Value = number;
                 break;
-            case bool value2:
-                cell.Value = value2;
+            case bool flag:
+                cell.Value = flag;
                 break;
             default:
                 cell.Value = value.ToString() ?? string.Empty;
@@ -588,14 +588,14 @@ public sealed class ReportsService
         // The total is summed from the raw decimal amounts and formatted once, for example 120.5 +
         // 79.5 gives "200".
         sb.Append("العدد: ").Append(returnRows.Count).Append(" | الإجمالي: ").AppendLine(Money(returnRows.Sum(x => x.Amount)));
-        foreach (var sale in returnRows)
+        foreach (var returnRow in returnRows)
         {
             sb.AppendLine();
-            sb.Append("المرتجع: ").Append(sale.ReturnNo).Append(" | الفاتورة: ").AppendLine(sale.InvoiceNo);
-            sb.Append("تاريخ المرتجع: ").Append(sale.ReturnDate).Append(" | تاريخ الفاتورة: ").AppendLine(sale.InvoiceDate);
-            sb.Append("الزبون: ").Append(sale.Customer).Append(" | الكمية: ").AppendLine(sale.Quantity.ToString());
-            sb.Append("المبلغ: ").Append(Money(sale.Amount)).Append(" | طريقة الاسترجاع: ").AppendLine(sale.RefundMethod);
-            sb.Append("رجع للمخزون: ").Append(sale.Restocked ? "نعم" : "لا").Append(" | السبب: ").AppendLine(sale.Reason);
+            sb.Append("المرتجع: ").Append(returnRow.ReturnNo).Append(" | الفاتورة: ").AppendLine(returnRow.InvoiceNo);
+            sb.Append("تاريخ المرتجع: ").Append(returnRow.ReturnDate).Append(" | تاريخ الفاتورة: ").AppendLine(returnRow.InvoiceDate);
+            sb.Append("الزبون: ").Append(returnRow.Customer).Append(" | الكمية: ").AppendLine(returnRow.Quantity.ToString());
+            sb.Append("المبلغ: ").Append(Money(returnRow.Amount)).Append(" | طريقة الاسترجاع: ").AppendLine(returnRow.RefundMethod);
+            sb.Append("رجع للمخزون: ").Append(returnRow.Restocked ? "نعم" : "لا").Append(" | السبب: ").AppendLine(returnRow.Reason);
         }
 
         if (returnRows.Count == 0)
@@ -925,7 +925,7 @@ ORDER BY created_at::date";
     /// <summary>
     /// Lists non-draft POS invoices newest first, with id breaking ties within the same timestamp.
     /// Money fields are preformatted strings and the source code is mapped through
-    /// PaymentModeLabel. Refunded is what the invoice's returns paid back, each return counted as
+    /// SourceLabel. Refunded is what the invoice's returns paid back, each return counted as
     /// the returns rows count it, and net is the invoice's net total less that.
     /// </summary>
     private static List<InvoiceRow> LoadInvoiceRows(NpgsqlConnection conn, ReportDateRange period)
@@ -966,7 +966,7 @@ ORDER BY created_at DESC, id DESC";
                 Money(amount),
                 Money(refunded),
                 Money(reader.GetDecimal(9) - refunded),
-                PaymentModeLabel(reader.GetString(7)),
+                SourceLabel(reader.GetString(7)),
                 reader.GetString(8)));
         }
 
@@ -1000,7 +1000,7 @@ ORDER BY i.source, p.payment_method";
         {
             var amount = reader.GetDecimal(3);
             rows.Add(new PaymentRow(
-                PaymentModeLabel(reader.GetString(0)),
+                SourceLabel(reader.GetString(0)),
                 reader.GetString(1),
                 reader.GetInt64(2),
                 amount,
@@ -1049,7 +1049,7 @@ ORDER BY created_at DESC, id DESC";
                 reader.GetString(0),
                 createdAt.ToString("yyyy-MM-dd"),
                 reader.GetString(2),
-                NormalizeOrderChannel(reader.GetString(3)),
+                ChannelLabel(reader.GetString(3)),
                 status,
                 Money(reader.GetDecimal(5)),
                 status == "مدفوع" ? method : "--",
@@ -1232,7 +1232,7 @@ ORDER BY MIN(c.color_ord), 2";
     {
         // A DateTimeOffset difference gives a TimeSpan, so the previous start is simply from minus
         // this length.
-        var period = to - from;
+        var length = to - from;
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT COALESCE(SUM(net_total), 0)
@@ -1241,7 +1241,7 @@ WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
   AND source = 'pos'
   AND created_at >= @prevFrom
   AND created_at < @prevTo";
-        cmd.Parameters.Add("@prevFrom", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value = from - period;
+        cmd.Parameters.Add("@prevFrom", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value = from - length;
         cmd.Parameters.Add("@prevTo", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value = from;
         return (decimal)(cmd.ExecuteScalar() ?? 0m);
     }
@@ -1271,7 +1271,7 @@ WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
 
     private static void AddPeriodParameters(NpgsqlCommand cmd, DateTimeOffset? from)
     {
-        cmd.Parameters.Add("@from", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value = from.HasValue ? (object)from.Value : DBNull.Value;
+        cmd.Parameters.Add("@from", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value = from.HasValue ? from.Value : DBNull.Value;
     }
 
     /// <summary>
@@ -1302,10 +1302,10 @@ WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
     }
 
     /// <summary>
-    /// Despite the name, maps invoice source codes ("pos", "online") to Arabic labels. Any other
-    /// code becomes "other".
+    /// Maps invoice source codes ("pos", "online") to Arabic labels. Any other code becomes
+    /// "other".
     /// </summary>
-    private static string PaymentModeLabel(string value)
+    private static string SourceLabel(string value)
     {
         return value switch
         {
@@ -1336,7 +1336,7 @@ WHERE COALESCE(lifecycle_status, 'final') <> 'draft'
     /// Four known channels get Arabic names; every other value, including an empty one, becomes
     /// "other".
     /// </summary>
-    private static string NormalizeOrderChannel(string value)
+    private static string ChannelLabel(string value)
     {
         return value switch
         {
