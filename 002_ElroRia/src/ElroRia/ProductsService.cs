@@ -826,21 +826,16 @@ public sealed class ProductsService
 			// message.
 			using var document = JsonDocument.Parse(LoadProducts());
 			JsonElement root = document.RootElement;
-			root = root.GetProperty(StringTable.GetString107());
 			// If the boolean under GetString107 is false, the string under GetString108 is
 			// returned as the error, or GetString894 when that value is JSON null.
-			if (!root.GetBoolean())
+			if (!root.GetProperty(StringTable.GetString107()).GetBoolean())
 			{
-				root = document.RootElement;
-				root = root.GetProperty(StringTable.GetString108());
-				return Error(root.GetString() ?? StringTable.GetString894());
+				return Error(root.GetProperty(StringTable.GetString108()).GetString() ?? StringTable.GetString894());
 			}
 
-			root = document.RootElement;
 			// Descends into GetString895 and then the array under GetString240; a missing property
 			// throws KeyNotFoundException and ends in the GetString908 error.
-			root = root.GetProperty(StringTable.GetString895());
-			JsonElement products = root.GetProperty(StringTable.GetString240());
+			JsonElement products = root.GetProperty(StringTable.GetString895()).GetProperty(StringTable.GetString240());
 			// The folder is MyDocuments joined with GetString188 and GetString896; CreateDirectory
 			// does nothing when the folder already exists.
 			var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringTable.GetString188(), StringTable.GetString896());

@@ -593,7 +593,7 @@ ON CONFLICT (branch_id, variant_id) DO UPDATE SET quantity = EXCLUDED.quantity";
         // Null, zero or negative actor ids are stored as NULL; the explicit Bigint type gives the
         // DBNull a column type.
         cmd.Parameters.Add("@u", NpgsqlTypes.NpgsqlDbType.Bigint).Value =
-            actorUserId is > 0 ? (object)actorUserId.Value : DBNull.Value;
+            actorUserId is > 0 ? actorUserId.Value : DBNull.Value;
         cmd.Parameters.AddWithValue("@a", action);
         cmd.Parameters.AddWithValue("@id", stocktakeId);
         // Details are serialized with the shared options and cast to jsonb in SQL.

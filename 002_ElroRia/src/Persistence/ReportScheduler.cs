@@ -124,7 +124,7 @@ static class ReportScheduler
             token = reader.IsDBNull(1) ? Resources.StringTable.GetString116() : reader.GetString(1);
             chatId = reader.IsDBNull(2) ? Resources.StringTable.GetString116() : reader.GetString(2);
             sendTime = reader.IsDBNull(3) ? Resources.StringTable.GetString234() : reader.GetString(3);
-            lastSentOn = reader.IsDBNull(4) ? null : (DateOnly?)reader.GetFieldValue<DateOnly>(4);
+            lastSentOn = reader.IsDBNull(4) ? null : reader.GetFieldValue<DateOnly>(4);
             // Comma-separated report keys; it is read without a null check, unlike the columns
             // above.
             reportKeys = reader.GetString(5);
@@ -206,7 +206,7 @@ static class ReportScheduler
                 command.Parameters.AddWithValue(Resources.StringTable.GetString350(), batchId);
                 // Typed explicitly as a date so a DBNull for ad-hoc batches still binds with a
                 // known type.
-                command.Parameters.Add(Resources.StringTable.GetString348(), NpgsqlDbType.Date).Value = runDate.HasValue ? (object)runDate.Value : DBNull.Value;
+                command.Parameters.Add(Resources.StringTable.GetString348(), NpgsqlDbType.Date).Value = runDate.HasValue ? runDate.Value : DBNull.Value;
                 command.Parameters.AddWithValue(Resources.StringTable.GetString351(), sequence++);
                 command.Parameters.AddWithValue(Resources.StringTable.GetString323(), chunk);
                 command.ExecuteNonQuery();
