@@ -39,8 +39,7 @@ public sealed class ReportsService
     {
         try
         {
-            var model = BuildReport(periodKey);
-            return OkPayload(model);
+            return OkPayload(BuildReport(periodKey));
         }
         catch (Exception exception)
         {
